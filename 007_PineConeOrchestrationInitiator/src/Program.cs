@@ -1,0 +1,97 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using PineCone.Model;
+using PineCone.Model.Orchestration;
+using Microsoft.Extensions.Configuration;
+
+namespace PineCone.OrchestrationInitiator
+{
+    public class Program
+    {
+        public static void Main(string[] args)
+        {
+            var configuration = LoadConfiguration();
+            IWorkflowProvider proiderProvider = null;
+            IOrchestrationInitiator initiator = null;
+            var providerSections = configuration.GetSection("WorkflowProvider").GetChildren();
+            foreach(IConfiguration item in providerSections)
+            {
+                var section = item as ConfigurationSection;
+                if(section.Key == "Assembly")
+                {
+                    var sectionValues = item.GetChildren();
+                    // Children come back sorted by key, not in file order, so the key names under
+                    // Assembly must sort as assembly name, type name, version. Fewer than three
+                    // children throws here.
+                    string assemblyName = ((ConfigurationSection)sectionValues.ElementAt(0)).Value;
+                    string typeName = ((ConfigurationSection)sectionValues.ElementAt(1)).Value;
+                    string version = ((ConfigurationSection)sectionValues.ElementAt(2)).Value;
+                    // The version is part of the name, so loading resolves that exact assembly
+                    // version.
+                    var assemblyToLoad = new AssemblyName(assemblyName + ", Version=" + version);
+                    var assembly = Assembly.Load(assemblyToLoad);
+                    var type = assembly.GetType(typeName);
+                    proiderProvider = (IWorkflowProvider)Activator.CreateInstance(type);
+                    if(proiderProvider == null) throw new Exception("Unable to initiliaze WorkflowProvider");
+                }
+            }
+
+            var domain = configuration["Domain"];
+            var workflowTypeName = configuration["WorkflowTypeName"];
+            var workflowTypeVersion = configuration["Version"];
+            
+            var initiatorSections = configuration.GetSection("OrchestrationInitiator").GetChildren();
+            foreach(IConfiguration item in initiatorSections)
+            {
+                var section = item as ConfigurationSection;
+                if(section.Key == "Assembly")
+                {
+                    var sectionValues = item.GetChildren();
+                    string assemblyName = ((ConfigurationSection)sectionValues.ElementAt(0)).Value;
+                    string typeName = ((ConfigurationSection)sectionValues.ElementAt(1)).Value;
+                    string version = ((ConfigurationSection)sectionValues.ElementAt(2)).Value;
+                    var assemblyToLoad = new AssemblyName(assemblyName + ", Version=" + version);
+                    var assembly = Assembly.Load(assemblyToLoad);
+                    var type = assembly.GetType(typeName);
+                    initiator = (IOrchestrationInitiator)Activator.CreateInstance(type);
+                    if(initiator == null) throw new Exception("Unable to initiliaze Orchestrtaion Initiator");
+                }
+            }
+
+            var pollingInterval = configuration["PollingIntervalInMilliseconds"];
+            int sleepInterval = 0;
+            // A missing or empty interval gives 0, so runs follow each other without pause. A
+            // non-numeric value throws here, before any run starts.
+            if(!string.IsNullOrEmpty(pollingInterval))  sleepInterval = Convert.ToInt32(pollingInterval);
+            while(true)
+            {
+                // Each failure is caught so one failed run does not stop the loop; only the
+                // message is printed.
+                try
+                {
+                    Console.WriteLine("Initiating workflow");
+                    initiator.InitiateWorkflow(workflowTypeName, workflowTypeVersion, domain, proiderProvider);
+                }
+                catch(Exception ex)
+                {
+                    Console.WriteLine(ex.Message);
+                }
+                // The sleep happens after failures too, so errors recur no faster than the
+                // interval.
+                System.Threading.Thread.Sleep(sleepInterval);
+            }
+        }
+
+        public static IConfiguration LoadConfiguration()
+        {
+            string basePath = Directory.GetCurrentDirectory();
+            var builder = new ConfigurationBuilder()
+                                .SetBasePath(basePath)
+                                .AddJsonFile("appsettings.json")
+                                .AddEnvironmentVariables("pinecone_");
+            return builder.Build();
+        }
+    }
+}
