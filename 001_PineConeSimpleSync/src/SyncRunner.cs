@@ -22,7 +22,7 @@ namespace PineCone.SimpleSync
 
             // Status is set only after Data is replaced, so a throwing serializer leaves the step
             // unfinished.
-            instance.Status = TaskStatus.Succeed;
+            instance.Status = TaskStatus.SUCCESS;
 
 
             return instance;

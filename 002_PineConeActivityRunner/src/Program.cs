@@ -6,6 +6,7 @@ using System.Threading;
 using Microsoft.Extensions.Configuration;
 using PineCone.Model;
 using PineCone.Model.Activity;
+using Assembly = System.Reflection.Assembly;
 
 namespace PineCone.ActivityRunner
 {
@@ -49,7 +50,7 @@ namespace PineCone.ActivityRunner
             var hostName = config["HostName"];
 
             ActivityWorkerBase runner = null;
-            var workerType = WorkerType.Default;
+            var workerType = WorkerType.SyncRun;
 
             var configSection = config.GetSection("ActivityRunner").GetChildren();
             foreach (var arg in configSection)

@@ -11,6 +11,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
+using Condition = PineCone.Model.Orchestration.Condition;
 
 namespace PineCone.BusinessLogicProvider.DynamoDB
 {
@@ -61,13 +62,13 @@ namespace PineCone.BusinessLogicProvider.DynamoDB
                 Initialize();
 
             // load the table manually
-            Table table = Table.LoadTable(_client, _tableName);
+            ITable table = Table.LoadTable(_client, _tableName);
             // Both key attributes are matched for equality, so the query returns at most the one
             // item for this host and workflow type.
             QueryFilter filter = new QueryFilter();
             filter.AddCondition("HostName", QueryOperator.Equal, new List<AttributeValue> { new AttributeValue(hostName) });
             filter.AddCondition("WorkflowTypeName", QueryOperator.Equal, new List<AttributeValue> { new AttributeValue(workflowTypeName) });
-            Amazon.DynamoDBv2.DocumentModel.Search search = table.Query(filter);
+            Amazon.DynamoDBv2.DocumentModel.ISearch search = table.Query(filter);
 
             // create the return object and all its components that will get populated by the dynamodb data
             WorkflowConfiguration returnWorkflowConfiguration = new WorkflowConfiguration();
@@ -287,7 +288,7 @@ namespace PineCone.BusinessLogicProvider.DynamoDB
             // Dynamo Document Objects
             AttributeValue attributeTaskSuccessPolicy = new AttributeValue();
             attributeTaskSuccessPolicy.M = new Dictionary<string, AttributeValue>();
-            attributeTaskSuccessPolicy.M.Add("WorkflowAction", new AttributeValue(workflowConfiguration.TaskSuccessPolicy.Action.ToString()));
+            attributeTaskSuccessPolicy.M.Add("Action", new AttributeValue(workflowConfiguration.TaskSuccessPolicy.Action.ToString()));
             request.Item.Add("TaskSuccessPolicy", attributeTaskSuccessPolicy);
 
             AttributeValue attributeTaskFailurePolicy = new AttributeValue();
@@ -295,7 +296,7 @@ namespace PineCone.BusinessLogicProvider.DynamoDB
             // A retry count of zero or less is left out, so it reads back as the policy's default.
             if (workflowConfiguration.TaskFailurePolicy.RetryCount > 0)
                 attributeTaskFailurePolicy.M.Add("RetryCount", new AttributeValue(workflowConfiguration.TaskFailurePolicy.RetryCount.ToString()));
-            attributeTaskFailurePolicy.M.Add("WorkflowAction", new AttributeValue(workflowConfiguration.TaskFailurePolicy.Action.ToString()));
+            attributeTaskFailurePolicy.M.Add("Action", new AttributeValue(workflowConfiguration.TaskFailurePolicy.Action.ToString()));
             request.Item.Add("TaskFailurePolicy", attributeTaskFailurePolicy);
 
             AttributeValue attributeSteps = new AttributeValue();

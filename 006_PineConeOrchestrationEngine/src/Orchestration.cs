@@ -38,7 +38,7 @@ namespace PineCone.OrchestrationEngine
                 return;
             }
 
-            if (context.ExecutionAction == WorkflowExecutionAction.Run)
+            if (context.ExecutionAction == WorkflowExecutionAction.WorkflowStarted)
             {
                 // get starting activities
                 string workflowTypeName = context.WorkflowTypeName;
@@ -72,7 +72,7 @@ namespace PineCone.OrchestrationEngine
                 // schedule
                 _wfProvider.Schedule(context.ReferenceToken, activity, childworkflows, context.InputData, hostName);
             }
-            else if (context.ExecutionAction == WorkflowExecutionAction.ScheduleActivitySucceeded)
+            else if (context.ExecutionAction == WorkflowExecutionAction.ActivityCompleted)
             {
                 string workflowTypeName = context.WorkflowTypeName;
                 // Activity is dereferenced without a check, so this branch relies on the provider
@@ -83,9 +83,9 @@ namespace PineCone.OrchestrationEngine
                 if (policy != null)
                 {
                     // FailWorkflow does not return from this branch, so execution falls through to
-                    // the next-step lookup below; a Quit policy only blocks scheduling because the
+                    // the next-step lookup below; a Stop policy only blocks scheduling because the
                     // else-if further down requires a null or Continue policy.
-                    if (policy.Action == WorkflowAction.Quit)
+                    if (policy.Action == WorkflowAction.Stop)
                     {
                         // abort wf
                         _wfProvider.FailWorkflow(context);
@@ -105,7 +105,7 @@ namespace PineCone.OrchestrationEngine
                     {
                         foreach (ChildWorkflowContext wf in context.ChildWorkflows)
                         {
-                            if (wf.Status == Status.Running)
+                            if (wf.Status == Status.Started)
                             {
                                 bAllDone = false;
                                 break;
@@ -138,8 +138,8 @@ namespace PineCone.OrchestrationEngine
                     _wfProvider.Schedule(context.ReferenceToken, Step, childworkflows, context.Activity.Data, hostName);
                 }
             }
-            else if (context.ExecutionAction == WorkflowExecutionAction.ScheduleActivityReturnedFailure
-                    || context.ExecutionAction == WorkflowExecutionAction.ScheduleActivityTimedOut)
+            else if (context.ExecutionAction == WorkflowExecutionAction.ActivityFailed
+                    || context.ExecutionAction == WorkflowExecutionAction.ActivityTimedOut)
             {
                 string workflowTypeName = context.WorkflowTypeName;
                 TaskPolicy policy = _blProvider.GetTaskFailurePolicy(workflowTypeName, hostName);
@@ -151,7 +151,7 @@ namespace PineCone.OrchestrationEngine
                     // Retries 2 applies the policy action.
                     if (context.Activity.Retries >= policy.RetryCount)
                     {
-                        if (policy.Action == WorkflowAction.Quit)
+                        if (policy.Action == WorkflowAction.Stop)
                         {
                             // abort wf
                             _wfProvider.FailWorkflow(context);
@@ -170,7 +170,7 @@ namespace PineCone.OrchestrationEngine
                                 {
                                     foreach (ChildWorkflowContext wf in context.ChildWorkflows)
                                     {
-                                        if (wf.Status == Status.Running)
+                                        if (wf.Status == Status.Started)
                                         {
                                             bAllDone = false;
                                             break;
@@ -225,12 +225,12 @@ namespace PineCone.OrchestrationEngine
             }
             else if (context.ExecutionAction == WorkflowExecutionAction.ChildWorkflowCompleted 
                 || context.ExecutionAction == WorkflowExecutionAction.ChildWorkflowFailed
-                || context.ExecutionAction == WorkflowExecutionAction.ChildWorkflowTerminated )
+                || context.ExecutionAction == WorkflowExecutionAction.ChildWorkflowTimedOut )
             {
                 bool bAllDone = true;
                 // A Completed activity together with a child workflow event completes the parent
                 // here without checking other children.
-                if (context.Activity.Status != Status.Completed)
+                if (context.Activity.Status != Status.Succeeded)
                 {
                     if (context.Activity.Status == Status.Failed || context.Activity.Status == Status.TimedOut)
                     {
@@ -241,7 +241,7 @@ namespace PineCone.OrchestrationEngine
                         TaskPolicy policy = _blProvider.GetTaskFailurePolicy(workflowTypeName, hostName);
                         if (context.Activity.Retries >= policy.RetryCount)
                         {
-                            if (policy.Action == WorkflowAction.Quit)
+                            if (policy.Action == WorkflowAction.Stop)
                             {
                                 // abort wf
                                 _wfProvider.FailWorkflow(context);
@@ -259,7 +259,7 @@ namespace PineCone.OrchestrationEngine
                                     {
                                         foreach (ChildWorkflowContext wf in context.ChildWorkflows)
                                         {
-                                            if (wf.Status == Status.Running)
+                                            if (wf.Status == Status.Started)
                                             {
                                                 bAllDone = false;
                                                 break;

@@ -5,6 +5,7 @@ using System.Reflection;
 using System.Threading;
 using PineCone.Model;
 using System.IO;
+using Assembly = System.Reflection.Assembly;
 
 namespace PineCone.OrchestrationEngine
 {

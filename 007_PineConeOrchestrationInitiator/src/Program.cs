@@ -5,6 +5,7 @@ using System.Reflection;
 using PineCone.Model;
 using PineCone.Model.Orchestration;
 using Microsoft.Extensions.Configuration;
+using Assembly = System.Reflection.Assembly;
 
 namespace PineCone.OrchestrationInitiator
 {

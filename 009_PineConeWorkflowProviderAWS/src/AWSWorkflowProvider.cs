@@ -9,6 +9,7 @@ using Amazon.SimpleWorkflow.Model;
 using Newtonsoft.Json;
 using PineCone.Model;
 using PineCone.Model.Activity;
+using Orchestration = PineCone.Model.Orchestration;
 
 
 
@@ -64,8 +65,8 @@ namespace PineCone.WorkflowProvider.AWS
 
 
         /// <summary>
-        /// Completes the workflow with the current activity data as the result; Activity must be
-        /// non-null or this throws.
+        /// Completes the workflow with the current activity data as the result; a run that scheduled
+        /// no activity completes with no result.
         /// </summary>
         public void CompleteWorkflow(WorkflowExecutionContext context)
         {
@@ -81,7 +82,7 @@ namespace PineCone.WorkflowProvider.AWS
                                 DecisionType = Amazon.SimpleWorkflow.DecisionType.CompleteWorkflowExecution,
                                 CompleteWorkflowExecutionDecisionAttributes = new CompleteWorkflowExecutionDecisionAttributes()
                                 {
-                                    Result = context.Activity.Data
+                                    Result = context.Activity?.Data
                                 }
                             }
                         },
@@ -160,19 +161,19 @@ namespace PineCone.WorkflowProvider.AWS
                 {
                     if (evnt.EventType == EventType.WorkflowExecutionStarted)
                     {
-                        context.ExecutionAction = WorkflowExecutionAction.Start;
+                        context.ExecutionAction = WorkflowExecutionAction.WorkflowStarted;
                         context.HostName = hostName;
                         context.InputData = evnt.WorkflowExecutionStartedEventAttributes.Input;
                         context.WorkflowTypeName = evnt.WorkflowExecutionStartedEventAttributes.WorkflowType.Name;
                     }
                     else if (evnt.EventType == EventType.ActivityTaskCompleted)
                     {
-                        context.ExecutionAction = WorkflowExecutionAction.Next;
+                        context.ExecutionAction = WorkflowExecutionAction.ActivityCompleted;
                         context.HostName = hostName;
                         if (context.Activity == null)
                             context.Activity = new ActivityContext();
                         context.Activity.Data = evnt.ActivityTaskCompletedEventAttributes.Result;
-                        context.Activity.Status = Orchestration.Status.Complete;
+                        context.Activity.Status = Orchestration.Status.Succeeded;
                     }
                     else if (evnt.EventType == EventType.ActivityTaskFailed)
                     {
@@ -199,7 +200,7 @@ namespace PineCone.WorkflowProvider.AWS
                         context.Activity.Version = evnt.ActivityTaskScheduledEventAttributes.ActivityType.Version;
                         context.Activity.Data = evnt.ActivityTaskScheduledEventAttributes.Input;
                         context.Activity.HostName = evnt.ActivityTaskScheduledEventAttributes.TaskList.Name;
-                        context.Activity.Status = Orchestration.Status.Scheduled;
+                        context.Activity.Status = Orchestration.Status.Started;
                     }
                     else if (evnt.EventType == EventType.MarkerRecorded)
                     {
@@ -210,7 +211,7 @@ namespace PineCone.WorkflowProvider.AWS
                         // marker with no colon makes recorded[1] throw.
                         if (evnt.MarkerRecordedEventAttributes.MarkerName == "Activity")
                         {
-                            context.ExecutionAction = WorkflowExecutionAction.ActivityRetry;
+                            context.ExecutionAction = WorkflowExecutionAction.ActivityMarkedWithRetryCount;
                             // Example: details "Resize:2" gives activity "Resize" and Retries 2.
                             var recorded = evnt.MarkerRecordedEventAttributes.Details.Split(':');
                             string activityName = recorded[0];
@@ -225,7 +226,7 @@ namespace PineCone.WorkflowProvider.AWS
                         {
                             var recorded = evnt.MarkerRecordedEventAttributes.Details.Split(':');
                             ChildWorkflowContext childContext = context.FindChildWorkflowByID(recorded[0]);
-                            context.ExecutionAction = WorkflowExecutionAction.ChildWorkflowScheduled;
+                            context.ExecutionAction = WorkflowExecutionAction.ChildWorkflowMarkedWithRetryCount;
                             childContext.Retries = Convert.ToInt32(recorded[1]);
                         }
                     }
@@ -239,7 +240,7 @@ namespace PineCone.WorkflowProvider.AWS
                         childWF.WorkflowID = evnt.StartChildWorkflowExecutionInitiatedEventAttributes.WorkflowId;
                         childWF.WorkflowTypeName = evnt.StartChildWorkflowExecutionInitiatedEventAttributes.WorkflowType.Name;
                         childWF.Version = evnt.StartChildWorkflowExecutionInitiatedEventAttributes.WorkflowType.Version;
-                        childWF.Status = Orchestration.Status.Scheduled;
+                        childWF.Status = Orchestration.Status.Started;
                         // The most recently initiated child becomes the current one.
                         context.CurrentChildWorkflowContextID = evnt.StartChildWorkflowExecutionInitiatedEventAttributes.WorkflowId;
                         context.ChildWorkflows.Add(childWF);
@@ -254,7 +255,7 @@ namespace PineCone.WorkflowProvider.AWS
                         var childWF = context.FindChildWorkflowByID(childWorkflowID);
 
                         childWF.Data = evnt.ChildWorkflowExecutionCompletedEventAttributes.Result;
-                        childWF.Status = Orchestration.Status.Complete;
+                        childWF.Status = Orchestration.Status.Succeeded;
                         context.ExecutionAction = WorkflowExecutionAction.ChildWorkflowCompleted;
 
                     }
@@ -514,7 +515,7 @@ namespace PineCone.WorkflowProvider.AWS
                     { 
                         // Takes the first matching execution; the IDs are fresh GUIDs, so a match
                         // is expected to be this run.
-                        status = resptask.Result.WorkflowExecutionInfos.ExecutionInfos[0].ExecutionStatus.Value;
+                        status = resptask.Result.WorkflowExecutionInfos.ExecutionInfos[0].CloseStatus.Value;
                     }
                 }
             } while (resptask == null || resptask.Result == null || resptask.Result.WorkflowExecutionInfos == null || resptask.Result.WorkflowExecutionInfos.ExecutionInfos == null || resptask.Result.WorkflowExecutionInfos.ExecutionInfos.Count == 0);
