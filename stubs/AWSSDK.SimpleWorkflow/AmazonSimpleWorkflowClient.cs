@@ -121,11 +121,6 @@ namespace Amazon.SimpleWorkflow
         public EventType(string value) : base(value) { }
     }
 
-    public class ExecutionStatus : ConstantClass
-    {
-        public ExecutionStatus(string value) : base(value) { }
-    }
-
     public class CloseStatus : ConstantClass
     {
         public CloseStatus(string value) : base(value) { }

@@ -172,9 +172,5 @@ namespace Amazon.SimpleWorkflow.Model
 
     public class WorkflowExecutionInfos { public List<WorkflowExecutionInfo> ExecutionInfos { get; set; } }
 
-    public class WorkflowExecutionInfo
-    {
-        public ExecutionStatus ExecutionStatus { get; set; }
-        public CloseStatus CloseStatus { get; set; }
-    }
+    public class WorkflowExecutionInfo { public CloseStatus CloseStatus { get; set; } }
 }

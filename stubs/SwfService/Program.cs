@@ -127,14 +127,13 @@ namespace SwfService
                     return new { };
                 case "ListClosedWorkflowExecutions":
                     var list = Read<ListClosedWorkflowExecutionsRequest>(body, r => r.Domain);
-                    return new WorkflowExecutionInfos
+                    return new
                     {
-                        ExecutionInfos = _executions
+                        executionInfos = _executions
                             .Where(e => e.CloseStatus != null
                                 && (list.ExecutionFilter?.WorkflowId == null || list.ExecutionFilter.WorkflowId == e.Id.WorkflowId)
                                 && (list.StartTimeFilter == null || (e.Started >= list.StartTimeFilter.OldestDate && e.Started <= list.StartTimeFilter.LatestDate)))
-                            .Select(e => new WorkflowExecutionInfo { ExecutionStatus = new ExecutionStatus("CLOSED"), CloseStatus = new CloseStatus(e.CloseStatus) })
-                            .ToList()
+                            .Select(e => new { executionStatus = "CLOSED", closeStatus = e.CloseStatus })
                     };
                 default:
                     throw new UnknownResourceFault("Unknown operation: " + operation);
