@@ -53,9 +53,9 @@ namespace PineCone.OrchestrationEngine
                 }
 
                 // If several entries carry an ActivityID and no WorkflowID, the last one is
-                // scheduled; if none does, a blank Step is passed on. Entries with both IDs set or
-                // both null are dropped.
-                Step activity = new Step();
+                // scheduled; if none does, no activity is. Entries with both IDs set or both null
+                // are dropped.
+                Step activity = null;
                 List<Step> childworkflows = new List<Step>();
                 foreach (Step a in activities)
                 {
@@ -82,13 +82,13 @@ namespace PineCone.OrchestrationEngine
                 TaskPolicy policy = _blProvider.GetTaskSuccessPolicy(workflowTypeName, hostName);
                 if (policy != null)
                 {
-                    // FailWorkflow does not return from this branch, so execution falls through to
-                    // the next-step lookup below; a Stop policy only blocks scheduling because the
-                    // else-if further down requires a null or Continue policy.
+                    // A Stop policy fails the run and ends the decision here, so nothing is
+                    // scheduled or completed after it.
                     if (policy.Action == WorkflowAction.Stop)
                     {
                         // abort wf
                         _wfProvider.FailWorkflow(context);
+                        return;
                     }
                 }
 
@@ -228,23 +228,24 @@ namespace PineCone.OrchestrationEngine
                 || context.ExecutionAction == WorkflowExecutionAction.ChildWorkflowTimedOut )
             {
                 bool bAllDone = true;
-                // A Completed activity together with a child workflow event completes the parent
-                // here without checking other children.
-                if (context.Activity.Status != Status.Succeeded)
+                // A Completed activity, or none when the run started with child workflows only,
+                // together with a child workflow event completes the parent here without checking
+                // other children.
+                if (context.Activity != null && context.Activity.Status != Status.Succeeded)
                 {
                     if (context.Activity.Status == Status.Failed || context.Activity.Status == Status.TimedOut)
                     {
                         // checking failure policy
                         string workflowTypeName = context.WorkflowTypeName;
-                        // Unlike the branch above, a null failure policy is not guarded here and
-                        // throws, which the polling loop in Program catches and logs.
+                        // As in the branch above, no failure policy ends the run at once.
                         TaskPolicy policy = _blProvider.GetTaskFailurePolicy(workflowTypeName, hostName);
-                        if (context.Activity.Retries >= policy.RetryCount)
+                        if (policy == null || context.Activity.Retries >= policy.RetryCount)
                         {
-                            if (policy.Action == WorkflowAction.Stop)
+                            if (policy == null || policy.Action == WorkflowAction.Stop)
                             {
                                 // abort wf
                                 _wfProvider.FailWorkflow(context);
+                                return;
                             }
                             if (policy.Action == WorkflowAction.Continue)
                             {
@@ -269,13 +270,20 @@ namespace PineCone.OrchestrationEngine
                                     if (bAllDone)
                                     {
                                         _wfProvider.CompleteWorkflow(context);
+                                        return;
                                     }
                                 }
                             }
                         }
-                        // bAllDone is still true whenever retries remain or steps were found, so
-                        // CompleteWorkflow is reached in those cases as well; with no steps and no
-                        // running children it is called a second time after the call above.
+                        else
+                        {
+                            // The failure came in with the child's close, so it is retried here.
+                            context.Activity.Retries += 1;
+                            _wfProvider.MarkActivityWithRetryCount(context);
+                            return;
+                        }
+                        // Steps found after the failed activity were scheduled when its failure
+                        // was handled, so the close of a child completes the parent.
                         if (bAllDone)
                         {
                             _wfProvider.CompleteWorkflow(context);

@@ -1,7 +1,9 @@
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading.Tasks;
 using PineCone.Model;
 using PineCone.Model.Orchestration;
+using PineCone.WorkflowProvider.AWS;
 using Xunit;
 using static PineCone.Tests.Harness;
 
@@ -91,6 +93,46 @@ namespace PineCone.Tests
             var worker = new RecordingRunner();
             Assert.Equal("FAILED", Run("SucceedStop", "{}", worker));
             Assert.Equal(new[] { "First" }, worker.Seen.Select(s => s.Type));
+
+            // With no step left the failed run is not completed as well.
+            Define("SucceedStopLast", new TaskPolicy { Action = WorkflowAction.Stop }, null, Activity("First"));
+            Assert.Equal("FAILED", Run("SucceedStopLast", "{}", worker));
+        }
+
+        /// <summary>
+        /// Runs a parent that starts the activity Fail beside a child workflow, and lets the child
+        /// close before the parent's decision for the failure comes back, so the engine meets both in
+        /// one decision task.
+        /// </summary>
+        private static string FailureAndChildCloseInOneDecision(string type, TaskPolicy failure, RecordingRunner worker)
+        {
+            Define("OneStepChild", null, null, Activity("InChild"));
+            Define(type, null, failure, Activity("Fail"), new Step { WorkflowID = "Child", WorkflowTypeName = "OneStepChild", Version = "1.0" });
+            var run = Task.Run(() => new AWSWorkflowProvider().RunSynchronousWorkflow(type, "1.0", Domain, "{}"));
+            Poll(() => worker.Seen.Count == 1, worker);
+            var slow = Provider.GetCurrentWorkflowContext(Host);
+            Poll(() => worker.Seen.Count == 2, worker);
+            Engine.Run();
+            Provider.Schedule(slow.ReferenceToken, null, new List<Step>(), null, Host);
+            Poll(() => run.IsCompleted, worker);
+            return run.Result;
+        }
+
+        [Fact]
+        public void FailedActivityMetWithAChildCloseFollowsTheFailurePolicy()
+        {
+            var worker = new RecordingRunner();
+            Assert.Equal("FAILED", FailureAndChildCloseInOneDecision("RaceStop", new TaskPolicy { Action = WorkflowAction.Stop }, worker));
+
+            worker = new RecordingRunner();
+            Assert.Equal("FAILED", FailureAndChildCloseInOneDecision("RaceNoPolicy", null, worker));
+
+            worker = new RecordingRunner();
+            Assert.Equal("COMPLETED", FailureAndChildCloseInOneDecision("RaceContinue", new TaskPolicy { Action = WorkflowAction.Continue }, worker));
+
+            worker = new RecordingRunner();
+            Assert.Equal("FAILED", FailureAndChildCloseInOneDecision("RaceRetry", new TaskPolicy { RetryCount = 2, Action = WorkflowAction.Stop }, worker));
+            Assert.Equal(new[] { "Fail", "InChild", "Fail" }, worker.Seen.Select(s => s.Type));
         }
 
         [Fact]
@@ -104,6 +146,12 @@ namespace PineCone.Tests
             Assert.Equal("COMPLETED", Run("ParentType", "{}", worker));
             Assert.Equal(new[] { "First", "InChild" }, worker.Seen.Select(s => s.Type));
             Assert.Equal(worker.Seen[0].Output, worker.Seen[1].Input);
+
+            // A run that starts with the child alone completes when the child does.
+            Define("ChildOnlyType", null, null, new Step { WorkflowID = "Child", WorkflowTypeName = "ChildType", Version = "1.0" });
+            worker = new RecordingRunner();
+            Assert.Equal("COMPLETED", Run("ChildOnlyType", "{}", worker));
+            Assert.Equal(new[] { "InChild" }, worker.Seen.Select(s => s.Type));
         }
     }
 }
