@@ -400,9 +400,8 @@ namespace PineCone.WorkflowProvider.AWS
             var resp = _swfClient.PollForActivityTaskAsync(req);
             resp.Wait();
             string token = resp.Result.ActivityTask.TaskToken;
-            // Only a null token is treated as "no task"; an empty string token would still build
-            // an instance.
-            if (token != null)
+            // A null or empty token means the poll ended with no task.
+            if (!String.IsNullOrEmpty(token))
             {
                 instance = new ActivityInstance()
                 {
