@@ -313,7 +313,7 @@ namespace PineCone.BusinessLogicProvider.DynamoDB
                     attributeStep.M.Add("ActivityName", new AttributeValue(step.ActivityName));
                 if (step.Version != null)
                     attributeStep.M.Add("Version", new AttributeValue(step.Version));
-                if (step.PreviousStepID != null)
+                if (step.PreviousStepID != null && step.PreviousStepID.Count > 0)
                     attributeStep.M.Add("PreviousStepID", new AttributeValue(step.PreviousStepID));
                 if (step.WorkflowID != null)
                     attributeStep.M.Add("WorkflowID", new AttributeValue(step.WorkflowID));

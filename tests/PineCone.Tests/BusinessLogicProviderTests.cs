@@ -55,7 +55,18 @@ namespace PineCone.Tests
         public void MySqlProviderStoresReadsModifiesAndDeletes() => RoundTrip(new MySqlProvider());
 
         [Fact]
-        public void DynamoProviderStoresReadsModifiesAndDeletes() => RoundTrip(new DynamoProvider());
+        public void DynamoProviderStoresReadsModifiesAndDeletes()
+        {
+            var provider = new DynamoProvider();
+            RoundTrip(provider);
+
+            // An empty predecessor list is stored as none, so the step reads back as an entry step.
+            var definition = Definition();
+            definition.Steps[0].PreviousStepID = new List<string>();
+            provider.AddWorkflow(definition, Host);
+            Assert.Equal("First", provider.GetEntryActivities(Type, Host).Single().ActivityID);
+            provider.DeleteWorkflow(Type, Host);
+        }
 
         [Fact]
         public void DynamoProviderRefusesToAddADefinitionThatExists()
