@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using Newtonsoft.Json.Linq;
 using PineCone.Model;
+using PineCone.SimpleSync;
 using Xunit;
 using static PineCone.Tests.Harness;
 
@@ -27,6 +28,14 @@ namespace PineCone.Tests
             Assert.Equal("DemoSample", (string)output["Name"]);
             Assert.Equal("{\"v\":1}", (string)output["Data"]);
             Assert.True(Guid.TryParse((string)output["Id"], out _));
+        }
+
+        [Fact]
+        public void WorkInPollingModeReportsNothingWhenThePollHasNothing()
+        {
+            var worker = new SyncRunner();
+            worker.InitializeActivityWorkerBase(Provider, Model.Activity.WorkerType.AsyncIncommingPoll, Host);
+            worker.Work();
         }
     }
 }

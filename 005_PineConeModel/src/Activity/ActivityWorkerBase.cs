@@ -35,12 +35,11 @@ namespace PineCone.Model.Activity
         }
 
         /// <summary>
-        /// Override to collect results from outside. The default returns an empty instance whose
-        /// Status is SUCCESS.
+        /// Override to collect results from outside. The default returns null: nothing to report.
         /// </summary>
         protected virtual ActivityInstance AsyncIncommingPoll()
         {
-            return new ActivityInstance();
+            return null;
         }
 
 
@@ -77,8 +76,11 @@ namespace PineCone.Model.Activity
                 case WorkerType.AsyncIncommingPoll:
                     //DO POLLING
                     var instance3 = AsyncIncommingPoll();
-                    if (instance3.Status == TaskStatus.SUCCESS) _wfProvider.CompleteActivity(instance3);
-                    if (instance3.Status == TaskStatus.FAIL) _wfProvider.FailActivity(instance3);
+                    if (instance3 != null)
+                    {
+                        if (instance3.Status == TaskStatus.SUCCESS) _wfProvider.CompleteActivity(instance3);
+                        if (instance3.Status == TaskStatus.FAIL) _wfProvider.FailActivity(instance3);
+                    }
 
                     break;
             }
