@@ -69,9 +69,9 @@ namespace PineCone.ActivityRunner
                     string version = ((ConfigurationSection)assemblyConfig.ElementAt(2)).Value;
 
                     AssemblyName assemblyName = new AssemblyName($"{name}, Version={version}");
-                    var providerAssembly = Assembly.Load(assemblyName);
-                    var providerType = providerAssembly.GetType(type);
-                    runner = (ActivityWorkerBase)Activator.CreateInstance(providerType);
+                    var runnerAssembly = Assembly.Load(assemblyName);
+                    var runnerType = runnerAssembly.GetType(type);
+                    runner = (ActivityWorkerBase)Activator.CreateInstance(runnerType);
                     if (runner == null)
                         throw new Exception("Unable to initiliaze Activity Runner");
                 }

@@ -40,9 +40,9 @@ namespace PineCone.BusinessLogicProvider.DynamoDB
                 throw new PineConeException("Invalid AWS Configuration");
 
             RegionEndpoint region = RegionEndpoint.GetBySystemName(providerConfiguration.Region);
-            AWSCredentials m_credentials = new BasicAWSCredentials(providerConfiguration.AccessKeyID, providerConfiguration.SecretAccessKey);
+            AWSCredentials credentials = new BasicAWSCredentials(providerConfiguration.AccessKeyID, providerConfiguration.SecretAccessKey);
 
-            _client = new AmazonDynamoDBClient(m_credentials, region);
+            _client = new AmazonDynamoDBClient(credentials, region);
             _tableName = providerConfiguration.TableName;
 
         }
@@ -77,10 +77,10 @@ namespace PineCone.BusinessLogicProvider.DynamoDB
             // a null WorkflowTypeName and null Steps.
             do
             {
-                Task<List<Document>> allshow = search.GetNextSetAsync();
-                allshow.Wait();
+                Task<List<Document>> nextSet = search.GetNextSetAsync();
+                nextSet.Wait();
 
-                var resultSet = allshow.Result;
+                var resultSet = nextSet.Result;
                 foreach (Document document in resultSet)
                 {
                     // A missing policy attribute leaves the policy null rather than a default

@@ -121,13 +121,13 @@ namespace PineCone.OrchestrationEngine
                 }
                 else if (policy == null || policy.Action == WorkflowAction.Continue)
                 {
-                    Step Step = null;
+                    Step activity = null;
                     List<Step> childworkflows = new List<Step>();
                     foreach (Step a in activities)
                     {
                         if (a.ActivityID != null && a.WorkflowID == null)
                         {
-                            Step = a;
+                            activity = a;
                         }
                         else if (a.ActivityID == null && a.WorkflowID != null)
                         {
@@ -135,7 +135,7 @@ namespace PineCone.OrchestrationEngine
                         }
                     }
                     // schedule new activity
-                    _wfProvider.Schedule(context.ReferenceToken, Step, childworkflows, context.Activity.Data, hostName);
+                    _wfProvider.Schedule(context.ReferenceToken, activity, childworkflows, context.Activity.Data, hostName);
                 }
             }
             else if (context.ExecutionAction == WorkflowExecutionAction.ActivityFailed
@@ -190,13 +190,13 @@ namespace PineCone.OrchestrationEngine
                                 // starts its own retry count.
                                 context.Activity.Retries = 0;
                                 
-                                Step Step = null;
+                                Step activity = null;
                                 List<Step> childworkflows = new List<Step>();
                                 foreach (Step a in activities)
                                 {
                                     if (a.ActivityID != null && a.WorkflowID == null)
                                     {
-                                        Step = a;
+                                        activity = a;
                                     }
                                     else if (a.ActivityID == null && a.WorkflowID != null)
                                     {
@@ -204,7 +204,7 @@ namespace PineCone.OrchestrationEngine
                                     }
                                 }
                                 // schedule new activity
-                                _wfProvider.Schedule(context.ReferenceToken, Step, childworkflows, context.Activity.Data, hostName);
+                                _wfProvider.Schedule(context.ReferenceToken, activity, childworkflows, context.Activity.Data, hostName);
                             }
                         }
                     }
@@ -325,7 +325,7 @@ namespace PineCone.OrchestrationEngine
         /// non-numeric value for a math operator, is swallowed and the condition counts as not
         /// satisfied.
         /// </summary>
-        private bool IsConditionStaisfied(JPath lhs, string op, JPath rhs, string input)
+        private bool IsConditionSatisfied(JPath lhs, string op, JPath rhs, string input)
         {
             bool bConditionSatisfied = false;
             try
@@ -441,7 +441,7 @@ namespace PineCone.OrchestrationEngine
                     {
                         foreach (Condition condition in conditionGroup.Conditions)
                         {
-                            bool bCurrentConditionSatisfied = IsConditionStaisfied(condition.Lhs, condition.Operator, condition.Rhs, input);
+                            bool bCurrentConditionSatisfied = IsConditionSatisfied(condition.Lhs, condition.Operator, condition.Rhs, input);
                             
                             // apply && with next condition
                             if (nCondition == 0)

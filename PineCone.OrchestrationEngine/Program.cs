@@ -32,13 +32,13 @@ namespace PineCone.OrchestrationEngine
                 if (section.Key == "Assembly")
                 {
                     var kv = subsec.GetChildren();
-                    string value = ((ConfigurationSection)kv.ElementAt(0)).Value;
-                    string value2 = ((ConfigurationSection)kv.ElementAt(1)).Value;
-                    string value3 = ((ConfigurationSection)kv.ElementAt(2)).Value;
+                    string name = ((ConfigurationSection)kv.ElementAt(0)).Value;
+                    string typeName = ((ConfigurationSection)kv.ElementAt(1)).Value;
+                    string version = ((ConfigurationSection)kv.ElementAt(2)).Value;
 
-                    var assemblyName = new AssemblyName(value + ", Version=" + value3);
+                    var assemblyName = new AssemblyName(name + ", Version=" + version);
                     var assembly = Assembly.Load(assemblyName);
-                    var type = assembly.GetType(value2);
+                    var type = assembly.GetType(typeName);
                     blProvider = (IBusinessLogicProvider)Activator.CreateInstance(type);
                     if (blProvider == null)
                         throw new Exception("Unable to initiliaze BusinessLogicProvider");
@@ -52,13 +52,13 @@ namespace PineCone.OrchestrationEngine
                 if (section.Key == "Assembly")
                 {
                     var kv = subsec.GetChildren();
-                    string value = ((ConfigurationSection)kv.ElementAt(0)).Value;
-                    string value2 = ((ConfigurationSection)kv.ElementAt(1)).Value;
-                    string value3 = ((ConfigurationSection)kv.ElementAt(2)).Value;
+                    string name = ((ConfigurationSection)kv.ElementAt(0)).Value;
+                    string typeName = ((ConfigurationSection)kv.ElementAt(1)).Value;
+                    string version = ((ConfigurationSection)kv.ElementAt(2)).Value;
 
-                    var assemblyName = new AssemblyName(value + ", Version=" + value3);
+                    var assemblyName = new AssemblyName(name + ", Version=" + version);
                     var assembly = Assembly.Load(assemblyName);
-                    var type = assembly.GetType(value2);
+                    var type = assembly.GetType(typeName);
                     wfProvider = (IWorkflowProvider)Activator.CreateInstance(type);
                     if (wfProvider == null)
                         throw new Exception("Unable to initiliaze WorkflowProvider");
@@ -69,9 +69,9 @@ namespace PineCone.OrchestrationEngine
 
             // With no interval configured the loop sleeps zero milliseconds and polls without
             // pause.
-            int miPollingInterval = 0;
+            int sleepInterval = 0;
             if (!string.IsNullOrEmpty(pollingInterval))
-                miPollingInterval = Convert.ToInt32(pollingInterval);
+                sleepInterval = Convert.ToInt32(pollingInterval);
 
 
             while (true)
@@ -88,7 +88,7 @@ namespace PineCone.OrchestrationEngine
                     Console.WriteLine(ex.Message);
                 } 
 
-                Thread.Sleep(miPollingInterval);
+                Thread.Sleep(sleepInterval);
             }
         }
 

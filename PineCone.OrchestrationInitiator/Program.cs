@@ -14,7 +14,7 @@ namespace PineCone.OrchestrationInitiator
         public static void Main(string[] args)
         {
             var configuration = LoadConfiguration();
-            IWorkflowProvider proiderProvider = null;
+            IWorkflowProvider provider = null;
             IOrchestrationInitiator initiator = null;
             var providerSections = configuration.GetSection("WorkflowProvider").GetChildren();
             foreach(IConfiguration item in providerSections)
@@ -34,8 +34,8 @@ namespace PineCone.OrchestrationInitiator
                     var assemblyToLoad = new AssemblyName(assemblyName + ", Version=" + version);
                     var assembly = Assembly.Load(assemblyToLoad);
                     var type = assembly.GetType(typeName);
-                    proiderProvider = (IWorkflowProvider)Activator.CreateInstance(type);
-                    if(proiderProvider == null) throw new Exception("Unable to initiliaze WorkflowProvider");
+                    provider = (IWorkflowProvider)Activator.CreateInstance(type);
+                    if(provider == null) throw new Exception("Unable to initiliaze WorkflowProvider");
                 }
             }
 
@@ -73,7 +73,7 @@ namespace PineCone.OrchestrationInitiator
                 try
                 {
                     Console.WriteLine("Initiating workflow");
-                    initiator.InitiateWorkflow(workflowTypeName, workflowTypeVersion, domain, proiderProvider);
+                    initiator.InitiateWorkflow(workflowTypeName, workflowTypeVersion, domain, provider);
                 }
                 catch(Exception ex)
                 {

@@ -124,9 +124,9 @@ namespace PineCone.WorkflowProvider.AWS
                     NextPageToken = nextToken                    
                 };
 
-                var resplist = _swfClient.PollForDecisionTaskAsync(req);
-                resplist.Wait();
-                resp = resplist.Result;
+                var resptask = _swfClient.PollForDecisionTaskAsync(req);
+                resptask.Wait();
+                resp = resptask.Result;
                 // An empty token means the poll ended with no task, so no events are added for
                 // that page.
                 token = resp.DecisionTask.TaskToken;

@@ -65,21 +65,21 @@ namespace PineCone.Model.Activity
 
                     break;
                 case WorkerType.AsycOutGoing:
-                    var scheduledActivity2 = _wfProvider.GetScheduledActivity(_hostName);
-                    if (scheduledActivity2 != null)
+                    var outgoingActivity = _wfProvider.GetScheduledActivity(_hostName);
+                    if (outgoingActivity != null)
                     {
                        // Nothing is reported in this mode; the outcome arrives through a separate
                        // poll.
-                       AsycOutGoing(scheduledActivity2);
+                       AsycOutGoing(outgoingActivity);
                     }
                     break;
                 case WorkerType.AsyncIncommingPoll:
                     //DO POLLING
-                    var instance3 = AsyncIncommingPoll();
-                    if (instance3 != null)
+                    var polledInstance = AsyncIncommingPoll();
+                    if (polledInstance != null)
                     {
-                        if (instance3.Status == TaskStatus.SUCCESS) _wfProvider.CompleteActivity(instance3);
-                        if (instance3.Status == TaskStatus.FAIL) _wfProvider.FailActivity(instance3);
+                        if (polledInstance.Status == TaskStatus.SUCCESS) _wfProvider.CompleteActivity(polledInstance);
+                        if (polledInstance.Status == TaskStatus.FAIL) _wfProvider.FailActivity(polledInstance);
                     }
 
                     break;
