@@ -26,16 +26,15 @@ namespace PineCone.ActivityRunner
             var providerConfig = config.GetSection("WorkflowProvider").GetChildren();
             foreach (var providerSetting in providerConfig)
             {
-                var configSetting = providerSetting as ConfigurationSection;
-                if (configSetting.Key == "Assembly")
+                if (providerSetting.Key == "Assembly")
                 {
                     var assemblyConfig = providerSetting.GetChildren();
                     // Name, type and version are read by position, so the JSON children must
                     // appear in exactly that order; an Assembly section with fewer than three
                     // children throws here.
-                    string name = ((ConfigurationSection) assemblyConfig.ElementAt(0)).Value;
-                    string type = ((ConfigurationSection)assemblyConfig.ElementAt(1)).Value;
-                    string version = ((ConfigurationSection)assemblyConfig.ElementAt(2)).Value;
+                    string name = assemblyConfig.ElementAt(0).Value;
+                    string type = assemblyConfig.ElementAt(1).Value;
+                    string version = assemblyConfig.ElementAt(2).Value;
 
                     AssemblyName assemblyName = new AssemblyName($"{name}, Version={version}");
                     var providerAssembly = Assembly.Load(assemblyName);
@@ -53,9 +52,8 @@ namespace PineCone.ActivityRunner
             var workerType = WorkerType.SyncRun;
 
             var configSection = config.GetSection("ActivityRunner").GetChildren();
-            foreach (var arg in configSection)
+            foreach (var configSetting in configSection)
             {
-                var configSetting = arg as ConfigurationSection;
                 if (configSetting.Key == "WorkerType")
                 {
                     // Parsing is case-sensitive, and an unknown value throws and stops startup.
@@ -63,10 +61,10 @@ namespace PineCone.ActivityRunner
                 }
                 else if (configSetting.Key == "Assembly")
                 {
-                    var assemblyConfig = arg.GetChildren();
-                    string name = ((ConfigurationSection)assemblyConfig.ElementAt(0)).Value;
-                    string type = ((ConfigurationSection)assemblyConfig.ElementAt(1)).Value;
-                    string version = ((ConfigurationSection)assemblyConfig.ElementAt(2)).Value;
+                    var assemblyConfig = configSetting.GetChildren();
+                    string name = assemblyConfig.ElementAt(0).Value;
+                    string type = assemblyConfig.ElementAt(1).Value;
+                    string version = assemblyConfig.ElementAt(2).Value;
 
                     AssemblyName assemblyName = new AssemblyName($"{name}, Version={version}");
                     var runnerAssembly = Assembly.Load(assemblyName);

@@ -96,11 +96,9 @@ namespace PineCone.BusinessLogicProvider.DynamoDB
                         // Each child is a property such as TableName_Step_0, and its value holds
                         // the step fields, which is why fields are read through Children().
                         var children = steps.Children();
-                        foreach (var stepObject in children)
+                        foreach (JToken jtoken in children)
                         {
                             // get step
-                            JToken jtoken = (JToken)stepObject;
-                            JObject item = stepObject as JObject;
 
                             Step step = new Step();
                             // A field absent from the stored step comes back as null, matching
@@ -256,13 +254,7 @@ namespace PineCone.BusinessLogicProvider.DynamoDB
         public void AddWorkflow(WorkflowConfiguration workflowConfiguration, string hostName)
         {
             WorkflowConfiguration check = InitializeWorkflowParameters(workflowConfiguration.WorkflowTypeName, hostName);
-            var exists = false;
             if (check != null && !string.IsNullOrEmpty(check.WorkflowTypeName))
-            {
-                exists = true;
-            }
-
-            if (exists)
                 throw new Exception("Worlflow already exists, use PUT to modify existing workflow");
 
             PutItem(workflowConfiguration, hostName);
@@ -411,8 +403,7 @@ namespace PineCone.BusinessLogicProvider.DynamoDB
 
         public WorkflowConfiguration GetWorkflow(string workflowTypeName, string hostName)
         {
-            WorkflowConfiguration workflowConfiguration = InitializeWorkflowParameters(workflowTypeName, hostName);
-            return workflowConfiguration;
+            return InitializeWorkflowParameters(workflowTypeName, hostName);
         }
     }
 }

@@ -26,15 +26,14 @@ namespace PineCone.OrchestrationEngine
             string pollingInterval = config["PollingIntervalInMilliseconds"];
 
             var blProviderSection = config.GetSection("BusinessLogicProvider").GetChildren();
-            foreach (var subsec in blProviderSection)
+            foreach (var section in blProviderSection)
             {
-                ConfigurationSection section = subsec as ConfigurationSection;
                 if (section.Key == "Assembly")
                 {
-                    var kv = subsec.GetChildren();
-                    string name = ((ConfigurationSection)kv.ElementAt(0)).Value;
-                    string typeName = ((ConfigurationSection)kv.ElementAt(1)).Value;
-                    string version = ((ConfigurationSection)kv.ElementAt(2)).Value;
+                    var kv = section.GetChildren();
+                    string name = kv.ElementAt(0).Value;
+                    string typeName = kv.ElementAt(1).Value;
+                    string version = kv.ElementAt(2).Value;
 
                     var assemblyName = new AssemblyName(name + ", Version=" + version);
                     var assembly = Assembly.Load(assemblyName);
@@ -46,15 +45,14 @@ namespace PineCone.OrchestrationEngine
             }
 
             var wfProviderSection = config.GetSection("WorkflowProvider").GetChildren();
-            foreach (var subsec in wfProviderSection)
+            foreach (var section in wfProviderSection)
             {
-                ConfigurationSection section = subsec as ConfigurationSection;
                 if (section.Key == "Assembly")
                 {
-                    var kv = subsec.GetChildren();
-                    string name = ((ConfigurationSection)kv.ElementAt(0)).Value;
-                    string typeName = ((ConfigurationSection)kv.ElementAt(1)).Value;
-                    string version = ((ConfigurationSection)kv.ElementAt(2)).Value;
+                    var kv = section.GetChildren();
+                    string name = kv.ElementAt(0).Value;
+                    string typeName = kv.ElementAt(1).Value;
+                    string version = kv.ElementAt(2).Value;
 
                     var assemblyName = new AssemblyName(name + ", Version=" + version);
                     var assembly = Assembly.Load(assemblyName);

@@ -17,18 +17,17 @@ namespace PineCone.OrchestrationInitiator
             IWorkflowProvider provider = null;
             IOrchestrationInitiator initiator = null;
             var providerSections = configuration.GetSection("WorkflowProvider").GetChildren();
-            foreach(IConfiguration item in providerSections)
+            foreach(var section in providerSections)
             {
-                var section = item as ConfigurationSection;
                 if(section.Key == "Assembly")
                 {
-                    var sectionValues = item.GetChildren();
+                    var sectionValues = section.GetChildren();
                     // Children come back sorted by key, not in file order, so the key names under
                     // Assembly must sort as assembly name, type name, version. Fewer than three
                     // children throws here.
-                    string assemblyName = ((ConfigurationSection)sectionValues.ElementAt(0)).Value;
-                    string typeName = ((ConfigurationSection)sectionValues.ElementAt(1)).Value;
-                    string version = ((ConfigurationSection)sectionValues.ElementAt(2)).Value;
+                    string assemblyName = sectionValues.ElementAt(0).Value;
+                    string typeName = sectionValues.ElementAt(1).Value;
+                    string version = sectionValues.ElementAt(2).Value;
                     // The version is part of the name, so loading resolves that exact assembly
                     // version.
                     var assemblyToLoad = new AssemblyName(assemblyName + ", Version=" + version);
@@ -44,15 +43,14 @@ namespace PineCone.OrchestrationInitiator
             var workflowTypeVersion = configuration["Version"];
             
             var initiatorSections = configuration.GetSection("OrchestrationInitiator").GetChildren();
-            foreach(IConfiguration item in initiatorSections)
+            foreach(var section in initiatorSections)
             {
-                var section = item as ConfigurationSection;
                 if(section.Key == "Assembly")
                 {
-                    var sectionValues = item.GetChildren();
-                    string assemblyName = ((ConfigurationSection)sectionValues.ElementAt(0)).Value;
-                    string typeName = ((ConfigurationSection)sectionValues.ElementAt(1)).Value;
-                    string version = ((ConfigurationSection)sectionValues.ElementAt(2)).Value;
+                    var sectionValues = section.GetChildren();
+                    string assemblyName = sectionValues.ElementAt(0).Value;
+                    string typeName = sectionValues.ElementAt(1).Value;
+                    string version = sectionValues.ElementAt(2).Value;
                     var assemblyToLoad = new AssemblyName(assemblyName + ", Version=" + version);
                     var assembly = Assembly.Load(assemblyToLoad);
                     var type = assembly.GetType(typeName);

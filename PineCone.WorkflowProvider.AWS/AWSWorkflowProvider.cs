@@ -58,9 +58,7 @@ namespace PineCone.WorkflowProvider.AWS
             if (_swfClient == null)
                 Initialize();
 
-            var decisionResponse = request;
-            
-            _swfClient.RespondDecisionTaskCompletedAsync(decisionResponse).Wait();
+            _swfClient.RespondDecisionTaskCompletedAsync(request).Wait();
         }
 
 
@@ -132,8 +130,7 @@ namespace PineCone.WorkflowProvider.AWS
                 token = resp.DecisionTask.TaskToken;
                 if (!String.IsNullOrEmpty(token))
                 {
-                    var task = resp.DecisionTask;
-                    foreach (var ev in task.Events)
+                    foreach (var ev in resp.DecisionTask.Events)
                         events.Add(ev);
 
                 }
